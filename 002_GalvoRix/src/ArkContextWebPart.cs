@@ -269,6 +269,7 @@ namespace GalvoRix
 
         protected void RegisterUpdatePanelStartupScript(string key, string script)
         {
+            ScriptManager.RegisterStartupScript(this, typeof(ArkContextWebPart), key, script, true);
         }
 
         protected void PrintMovableJavaScript()
@@ -338,6 +339,7 @@ function getPosition(e){
             CustomPropertyToolPart customerPropertyToolPart = new CustomPropertyToolPart();
             toolParts[0] = standardToolParts;
             toolParts[1] = new ArkContextToolPart();
+            toolParts[2] = customerPropertyToolPart;
             return toolParts;
         }
 
