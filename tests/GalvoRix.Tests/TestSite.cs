@@ -55,7 +55,8 @@ namespace GalvoRix.Tests
         }
 
         /// <summary>
-        /// Puts the tests' site file back, with these settings (name, value, ...) stored for the part of the page.
+        /// Puts the tests' site file back, with these settings (name, value, ...; a later one replaces an earlier one)
+        /// stored for the part of the page.
         /// </summary>
         public void Reset(string page, params string[] settings)
         {
@@ -67,20 +68,20 @@ namespace GalvoRix.Tests
                 part.SetAttribute("page", "~/" + page + ".aspx");
                 part.SetAttribute("id", page);
                 for (int i = 0; i < settings.Length; i += 2)
-                    part.AppendChild(site.CreateElement(settings[i])).InnerText = settings[i + 1];
+                    (part[settings[i]] ?? part.AppendChild(site.CreateElement(settings[i]))).InnerText = settings[i + 1];
                 site.DocumentElement.AppendChild(part);
             }
             site.Save(this.SiteFile);
         }
 
         /// <summary>
-        /// The titles of a list's items in the site file.
+        /// The values of a field of the Tasks list's items in the site file.
         /// </summary>
-        public string[] Titles(string list)
+        public string[] Tasks(string field)
         {
             XmlDocument site = new XmlDocument();
             site.Load(this.SiteFile);
-            return site.SelectNodes("/site/list[@title='" + list + "']/item/Title").Cast<XmlNode>().Select(n => n.InnerText).ToArray();
+            return site.SelectNodes("/site/list[@title='Tasks']/item").Cast<XmlNode>().Select(n => n[field] == null ? "" : n[field].InnerText).ToArray();
         }
 
         /// <summary>
