@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -28,10 +27,7 @@ namespace GalvoRix.Tests
         /// </summary>
         private static string ServeFeed()
         {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
-            free.Stop();
+            string url = "http://127.0.0.1:" + TestSite.FreePort() + "/";
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add(url);
             listener.Start();
