@@ -100,12 +100,8 @@ namespace Microsoft.SharePoint.WebPartPages
         internal void SaveProperties()
         {
             SPWeb web = SPContext.Current.Web;
-            XmlElement stored = this.Stored();
-            if (stored != null)
-            {
-                web.Site.DocumentElement.RemoveChild(stored);
-            }
-            stored = web.Site.CreateElement("webpart");
+            XmlElement stored = this.Stored() ?? (XmlElement)web.Site.DocumentElement.AppendChild(web.Site.CreateElement("webpart"));
+            stored.RemoveAll();
             stored.SetAttribute("page", this.Page.AppRelativeVirtualPath);
             stored.SetAttribute("id", this.ID);
             foreach (PropertyInfo property in this.SharedProperties())
@@ -116,7 +112,6 @@ namespace Microsoft.SharePoint.WebPartPages
                     stored.AppendChild(web.Site.CreateElement(property.Name)).InnerText = TypeDescriptor.GetConverter(property.PropertyType).ConvertToInvariantString(value);
                 }
             }
-            web.Site.DocumentElement.AppendChild(stored);
             web.Save();
         }
 

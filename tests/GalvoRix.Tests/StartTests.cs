@@ -15,7 +15,9 @@ namespace GalvoRix.Tests
             string example = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../example"));
             string siteFile = Path.Combine(example, "App_Data", "site.xml"), data = File.ReadAllText(siteFile);
             string address = "http://127.0.0.1:" + TestSite.FreePort() + "/";
-            Process start = Process.Start(new ProcessStartInfo(Path.Combine(example, "start"), new Uri(address).Port.ToString()) { UseShellExecute = false });
+            ProcessStartInfo command = new ProcessStartInfo(Path.Combine(example, "start"), new Uri(address).Port.ToString()) { UseShellExecute = false };
+            command.EnvironmentVariables["MONO_REGISTRY_PATH"] = TestSite.NewFolder();
+            Process start = Process.Start(command);
             try
             {
                 WebClient web = new WebClient();
