@@ -1,7 +1,6 @@
 // Stand-in for SharePoint: lists and items of the XML site file (see SPWeb.cs).
 // An item is <item ID="n"> with one child element per field, named by the field's internal name.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
