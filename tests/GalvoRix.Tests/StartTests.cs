@@ -21,13 +21,16 @@ namespace GalvoRix.Tests
             try
             {
                 WebClient web = new WebClient();
+                string tip;
                 for (int tries = 0; ; tries++)
                 {
-                    try { web.DownloadString(address + "tips.xml"); break; }
+                    // nginx answers 502 until the FastCGI server listens
+                    try { tip = web.DownloadString(address + "ActiveTip.aspx"); break; }
                     catch (WebException) when (tries < 120) { Thread.Sleep(1000); }
                 }
+                Assert.Contains("id='Title_0'>", tip);
+                Assert.Contains("<rss version=\"2.0\">", web.DownloadString(address + "tips.xml"));
                 Assert.Equal("nginx", web.ResponseHeaders["Server"].Split('/')[0]);
-                Assert.Contains("id='Title_0'>", web.DownloadString(address + "ActiveTip.aspx"));
                 Assert.Contains("href='https://example.org/feed/", web.DownloadString(address + "ActiveTipFeed.aspx"));
                 Assert.Contains("Environment set for alice.", web.DownloadString(address + "ArkContext.aspx"));
                 Assert.Contains("<td>alice@example.org</td>", web.DownloadString(address + "ArkListDisplay.aspx"));
