@@ -98,7 +98,7 @@ namespace Microsoft.SharePoint
         {
             get
             {
-                SPField field = this.fields.Find(f => f.Title == strDisplayName || f.InternalName == strDisplayName);
+                SPField field = this.Named(strDisplayName);
                 if (field == null)
                 {
                     throw new ArgumentException("Field does not exist: " + strDisplayName);
@@ -114,7 +114,12 @@ namespace Microsoft.SharePoint
 
         public bool ContainsField(string strFieldName)
         {
-            return this.fields.Exists(f => f.Title == strFieldName || f.InternalName == strFieldName);
+            return this.Named(strFieldName) != null;
+        }
+
+        private SPField Named(string name)
+        {
+            return this.fields.Find(f => f.Title == name || f.InternalName == name);
         }
 
         public IEnumerator<SPField> GetEnumerator()
