@@ -49,7 +49,7 @@ namespace Microsoft.SharePoint
             SPListItemCollection items = new SPListItemCollection(this);
             foreach (XmlElement element in this.Element.SelectNodes("item"))
             {
-                SPListItem item = new SPListItem(this, element, items);
+                SPListItem item = new SPListItem(element, items);
                 if (condition == null || Matches(condition, item))
                 {
                     items.Items.Add(item);
@@ -95,12 +95,12 @@ namespace Microsoft.SharePoint
 
     public class SPListItemCollection
     {
-        private readonly SPList list;
+        internal readonly SPList List;
         internal readonly List<SPListItem> Items = new List<SPListItem>();
 
         internal SPListItemCollection(SPList list)
         {
-            this.list = list;
+            this.List = list;
         }
 
         public int Count
@@ -118,19 +118,17 @@ namespace Microsoft.SharePoint
         /// </summary>
         public SPListItem Add()
         {
-            return new SPListItem(this.list, this.list.Element.OwnerDocument.CreateElement("item"), this);
+            return new SPListItem(this.List.Element.OwnerDocument.CreateElement("item"), this);
         }
     }
 
     public class SPListItem
     {
-        private readonly SPList list;
         private readonly XmlElement element;
         private readonly SPListItemCollection collection;
 
-        internal SPListItem(SPList list, XmlElement element, SPListItemCollection collection)
+        internal SPListItem(XmlElement element, SPListItemCollection collection)
         {
-            this.list = list;
             this.element = element;
             this.collection = collection;
         }
@@ -147,7 +145,7 @@ namespace Microsoft.SharePoint
 
         public SPFieldCollection Fields
         {
-            get { return this.list.Fields; }
+            get { return this.collection.List.Fields; }
         }
 
         /// <summary>
@@ -155,10 +153,10 @@ namespace Microsoft.SharePoint
         /// </summary>
         public object this[string fieldName]
         {
-            get { return this.Get(this.list.Fields[fieldName]); }
+            get { return this.Get(this.Fields[fieldName]); }
             set
             {
-                string name = this.list.Fields[fieldName].InternalName;
+                string name = this.Fields[fieldName].InternalName;
                 XmlElement field = this.element[name] ?? (XmlElement)this.element.AppendChild(this.element.OwnerDocument.CreateElement(name));
                 SPUser user = value as SPUser;
                 field.InnerText = user != null ? user.ID + ";#" + user.Name : Convert.ToString(value);
@@ -167,7 +165,7 @@ namespace Microsoft.SharePoint
 
         public object this[Guid fieldId]
         {
-            get { return this.Get(this.list.Fields[fieldId]); }
+            get { return this.Get(this.Fields[fieldId]); }
         }
 
         private object Get(SPField field)
@@ -183,11 +181,11 @@ namespace Microsoft.SharePoint
         {
             if (this.element.ParentNode == null)
             {
-                int last = this.list.Items.Items.Select(i => i.ID).DefaultIfEmpty(0).Max();
+                int last = this.collection.List.Items.Items.Select(i => i.ID).DefaultIfEmpty(0).Max();
                 this.element.SetAttribute("ID", (last + 1).ToString());
-                this.list.Element.AppendChild(this.element);
+                this.collection.List.Element.AppendChild(this.element);
             }
-            this.list.ParentWeb.Save();
+            this.collection.List.ParentWeb.Save();
         }
 
         /// <summary>
@@ -195,9 +193,9 @@ namespace Microsoft.SharePoint
         /// </summary>
         public void Delete()
         {
-            this.list.Element.RemoveChild(this.element);
+            this.collection.List.Element.RemoveChild(this.element);
             this.collection.Items.Remove(this);
-            this.list.ParentWeb.Save();
+            this.collection.List.ParentWeb.Save();
         }
     }
 

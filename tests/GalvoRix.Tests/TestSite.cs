@@ -23,12 +23,10 @@ namespace GalvoRix.Tests
         public static readonly TestSite Shared = new TestSite(NewFolder());
 
         public readonly string Folder;
-        public readonly string Registry;
         private readonly Host host;
 
         public TestSite(string registry)
         {
-            this.Registry = registry;
             this.Folder = NewFolder();
             string output = AppDomain.CurrentDomain.BaseDirectory;
             Directory.CreateDirectory(Path.Combine(this.Folder, "App_Data"));
