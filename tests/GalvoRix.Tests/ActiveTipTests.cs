@@ -115,7 +115,7 @@ namespace GalvoRix.Tests
         }
 
         [Fact]
-        public void ChecksItAlreadyHas()
+        public void NotConfiguredMissingFieldsAndFeedErrors()
         {
             const string NotConfigured = "You have not configured this web part yet.";
             Assert.Contains(NotConfigured, ListTip("EveryLoad", ""));
