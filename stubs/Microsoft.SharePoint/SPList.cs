@@ -135,12 +135,7 @@ namespace Microsoft.SharePoint
 
         public int ID
         {
-            get
-            {
-                int id;
-                int.TryParse(this.element.GetAttribute("ID"), out id);
-                return id;
-            }
+            get { return int.Parse(this.element.GetAttribute("ID")); }
         }
 
         public SPFieldCollection Fields
