@@ -213,6 +213,7 @@ namespace GalvoRix
                                     System.Net.HttpWebResponse webResponse = (System.Net.HttpWebResponse)webRequest.GetResponse();
                                     System.IO.StreamReader sr = new System.IO.StreamReader(webResponse.GetResponseStream());
                                     doc = sr.ReadToEnd();
+                                    webResponse.Close();
                                 }
                                 catch (Exception ex)
                                 {
@@ -281,6 +282,7 @@ namespace GalvoRix
                                     System.Net.HttpWebResponse webResponse = (System.Net.HttpWebResponse)webRequest.GetResponse();
                                     System.IO.StreamReader sr = new System.IO.StreamReader(webResponse.GetResponseStream());
                                     doc = sr.ReadToEnd();
+                                    webResponse.Close();
                                 }
                                 catch (Exception ex)
                                 {

@@ -23,7 +23,8 @@ namespace GalvoRix.Tests
         private readonly TestSite site = TestSite.Shared;
 
         /// <summary>
-        /// A feed server on 127.0.0.1 that answers every request with the current feedXml.
+        /// A feed server on 127.0.0.1 that answers every request with the current feedXml, as a web server serves a file:
+        /// with its Content-Length, keeping the connection open.
         /// </summary>
         private static string ServeFeed()
         {
@@ -37,6 +38,8 @@ namespace GalvoRix.Tests
                 {
                     HttpListenerContext context = listener.GetContext();
                     byte[] xml = Encoding.UTF8.GetBytes(feedXml);
+                    context.Response.ContentLength64 = xml.Length;
+                    context.Response.KeepAlive = true;
                     context.Response.OutputStream.Write(xml, 0, xml.Length);
                     context.Response.Close();
                 }
@@ -111,7 +114,8 @@ namespace GalvoRix.Tests
         public void FeedTipOfTheDayIsTheItemAtDayOfYearModuloCount()
         {
             feedXml = Feed;
-            Assert.Equal(DateTime.Now.DayOfYear % 3, Shown(FeedTip("EveryDay", FeedUrl), "Feed"));
+            for (int i = 0; i < 3; i++)
+                Assert.Equal(DateTime.Now.DayOfYear % 3, Shown(FeedTip("EveryDay", FeedUrl), "Feed"));
         }
 
         [Fact]
