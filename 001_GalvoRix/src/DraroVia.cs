@@ -190,7 +190,7 @@ namespace GalvoRix
                                 // convert spfields to text
                                 link = (TipLinkField == "" ? "" : l.Fields[TipLinkField].GetFieldValueAsText(li[TipLinkField]));
                                 title = (TipTitleField == "" ? "" : l.Fields[TipTitleField].GetFieldValueAsText(li[TipTitleField]));
-                                text = (TipTextField == "" ? "" : l.Fields[TipTextField].GetFieldValueAsText(li[TipTextField]));
+                                text = (TipTextField == "" ? "" : SPHttpUtility.HtmlEncode(l.Fields[TipTextField].GetFieldValueAsText(li[TipTextField])));
 
                                 // check for output errors
                                 if (title == "" || title == null)
@@ -210,10 +210,11 @@ namespace GalvoRix
                                 try
                                 {
                                     System.Net.HttpWebRequest webRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(RSSURL);
-                                    System.Net.HttpWebResponse webResponse = (System.Net.HttpWebResponse)webRequest.GetResponse();
-                                    System.IO.StreamReader sr = new System.IO.StreamReader(webResponse.GetResponseStream());
-                                    doc = sr.ReadToEnd();
-                                    webResponse.Close();
+                                    using (System.Net.HttpWebResponse webResponse = (System.Net.HttpWebResponse)webRequest.GetResponse())
+                                    using (System.IO.StreamReader sr = new System.IO.StreamReader(webResponse.GetResponseStream()))
+                                    {
+                                        doc = sr.ReadToEnd();
+                                    }
                                 }
                                 catch (Exception ex)
                                 {
@@ -236,7 +237,7 @@ namespace GalvoRix
                                 System.Xml.XmlNode n = d.SelectSingleNode("/rss/channel/item[" + index + "]");
                                 title = n.SelectSingleNode("title").InnerText;
                                 link = n.SelectSingleNode("link").InnerText;
-                                text = n.SelectSingleNode("description").InnerText;
+                                text = SPHttpUtility.HtmlEncode(n.SelectSingleNode("description").InnerText);
 
                                 // print the tip we found
                                 PrintTip(link, title, text);
@@ -259,7 +260,7 @@ namespace GalvoRix
                                 // convert spfields to text
                                 link = (TipLinkField == "" ? "" : l.Fields[TipLinkField].GetFieldValueAsText(li[TipLinkField]));
                                 title = (TipTitleField == "" ? "" : l.Fields[TipTitleField].GetFieldValueAsText(li[TipTitleField]));
-                                text = (TipTextField == "" ? "" : l.Fields[TipTextField].GetFieldValueAsText(li[TipTextField]));
+                                text = (TipTextField == "" ? "" : SPHttpUtility.HtmlEncode(l.Fields[TipTextField].GetFieldValueAsText(li[TipTextField])));
 
                                 // check for output errors
                                 if (title == "" || title == null)
@@ -279,10 +280,11 @@ namespace GalvoRix
                                 try
                                 {
                                     System.Net.HttpWebRequest webRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(RSSURL);
-                                    System.Net.HttpWebResponse webResponse = (System.Net.HttpWebResponse)webRequest.GetResponse();
-                                    System.IO.StreamReader sr = new System.IO.StreamReader(webResponse.GetResponseStream());
-                                    doc = sr.ReadToEnd();
-                                    webResponse.Close();
+                                    using (System.Net.HttpWebResponse webResponse = (System.Net.HttpWebResponse)webRequest.GetResponse())
+                                    using (System.IO.StreamReader sr = new System.IO.StreamReader(webResponse.GetResponseStream()))
+                                    {
+                                        doc = sr.ReadToEnd();
+                                    }
                                 }
                                 catch (Exception ex)
                                 {
@@ -306,7 +308,7 @@ namespace GalvoRix
                                 System.Xml.XmlNode n = d.SelectSingleNode("/rss/channel/item[" + index + "]");
                                 title = n.SelectSingleNode("title").InnerText;
                                 link = n.SelectSingleNode("link").InnerText;
-                                text = n.SelectSingleNode("description").InnerText;
+                                text = SPHttpUtility.HtmlEncode(n.SelectSingleNode("description").InnerText);
 
                                 // print the tip we found
                                 PrintTip(link, title, text);

@@ -97,6 +97,7 @@ namespace GalvoRix
                         }
                     }
                     function OnClickShowNewTip(value) {
+                        if (document.getElementById('ctlDelayBetweenRecords_Div') == null) return;
                         document.getElementById('ctlDelayBetweenRecords_Div').style.display = 'none';
                         if (value == 'AutoScroll') {
                             document.getElementById('ctlDelayBetweenRecords_Div').style.display = 'block';

@@ -12,11 +12,11 @@ namespace GalvoRix.Tests
     public class ActiveTipTests
     {
         private static readonly string[] Titles = { "Tip one", "Tip two", "Tip three" };
-        private static readonly string[] Bodies = { "Body <i>one</i>", "Body two", "Body three" };
+        private static readonly string[] Bodies = { "Body &lt;i&gt;one&lt;/i&gt;", "Body &lt;i&gt;two&lt;/i&gt;", "Body &lt;i&gt;three&lt;/i&gt;" };
         private static readonly string Feed = "<rss version='2.0'><channel><title>Tips</title>" +
             "<item><title>Feed one</title><link>https://example.org/1</link><description>Body &lt;i&gt;one&lt;/i&gt;</description></item>" +
-            "<item><title>Feed two</title><link>https://example.org/2</link><description>Body two</description></item>" +
-            "<item><title>Feed three</title><link>https://example.org/3</link><description>Body three</description></item></channel></rss>";
+            "<item><title>Feed two</title><link>https://example.org/2</link><description>Body &lt;i&gt;two&lt;/i&gt;</description></item>" +
+            "<item><title>Feed three</title><link>https://example.org/3</link><description>Body &lt;i&gt;three&lt;/i&gt;</description></item></channel></rss>";
         private static string feedXml;
         private static readonly string FeedUrl = ServeFeed();
 
