@@ -251,10 +251,10 @@ namespace GalvoRix
         {
             if (!HideDebug)
             {
-                this.Controls.Add(new LiteralControl("<br /><b>An error occurred:</b><br />" + ex.Message + "<br />" + ex.StackTrace.Replace("\n", "<br />\n")));
+                this.Controls.Add(new LiteralControl("<br /><b>An error occurred:</b><br />" + SPHttpUtility.HtmlEncode(ex.Message) + "<br />" + SPHttpUtility.HtmlEncode(ex.StackTrace).Replace("\n", "<br />\n")));
                 if (ex.InnerException != null)
                 {
-                    this.Controls.Add(new LiteralControl("<br /><b>Inner Exception:</b><br />" + ex.InnerException.Message + "<br />" + ex.InnerException.StackTrace.Replace("\n", "<br />\n")));
+                    this.Controls.Add(new LiteralControl("<br /><b>Inner Exception:</b><br />" + SPHttpUtility.HtmlEncode(ex.InnerException.Message) + "<br />" + SPHttpUtility.HtmlEncode(ex.InnerException.StackTrace ?? "").Replace("\n", "<br />\n")));
                 }
             }
         }

@@ -276,16 +276,12 @@ namespace GalvoRix
 
                     foreach (SPField field in item.Fields)
                     {
-                        // The CDATA wrapper becomes part of value, so the URL and username lookups
-                        // below receive the wrapped text.
-                        if (cdataFields != null && cdataFields.Contains(field.InternalName))
-                            value = "<![CDATA[" + Convert.ToString(item[field.Id]) + "]]>";
-                        else
-                            value = Convert.ToString(item[field.Id]);
+                        // The URL and username lookups below receive the value itself.
+                        value = Convert.ToString(item[field.Id]);
 
-                        // Only & is escaped. Titles and values go into the XML unescaped apart
-                        // from that.
-                        xml.Append("    <field title='" + field.Title + "' internalName='" + field.InternalName + "' hidden='" + field.Hidden + "'>" + value.Replace("&", "&amp;") + "</field>\n");
+                        // A CDATA field's value is wrapped as it is. In any other value only & is
+                        // escaped, so the value goes into the XML as markup.
+                        xml.Append("    <field title='" + System.Security.SecurityElement.Escape(field.Title) + "' internalName='" + field.InternalName + "' hidden='" + field.Hidden + "'>" + (cdataFields != null && cdataFields.Contains(field.InternalName) ? "<![CDATA[" + value + "]]>" : value.Replace("&", "&amp;")) + "</field>\n");
 
                         // Adds a linked element holding every field of the item that the URL
                         // points to, right after the field.
@@ -297,10 +293,10 @@ namespace GalvoRix
                                 // element for this field.
                                 SPListItem linkedItem = ark.GetListItem(value);
 
-                                xml.Append("    <linked title='" + field.Title + "' internalName='" + field.InternalName + "' hidden='" + field.Hidden + "'>\n");
+                                xml.Append("    <linked title='" + System.Security.SecurityElement.Escape(field.Title) + "' internalName='" + field.InternalName + "' hidden='" + field.Hidden + "'>\n");
                                 foreach (SPField linkedField in linkedItem.Fields)
                                 {
-                                    xml.Append("      <field title='" + linkedField.Title + "' internalName='" + linkedField.InternalName + "' hidden='" + linkedField.Hidden + "'>" + Convert.ToString(linkedItem[linkedField.Id]).Replace("&", "&amp;") + "</field>\n");
+                                    xml.Append("      <field title='" + System.Security.SecurityElement.Escape(linkedField.Title) + "' internalName='" + linkedField.InternalName + "' hidden='" + linkedField.Hidden + "'>" + Convert.ToString(linkedItem[linkedField.Id]).Replace("&", "&amp;") + "</field>\n");
                                 }
                                 xml.Append("    </linked>\n");
                             }
@@ -315,10 +311,10 @@ namespace GalvoRix
                             {
                                 SPListItem linkedItem = ark.GetUserItem(value);
 
-                                xml.Append("    <linked title='" + field.Title + "' internalName='" + field.InternalName + "' hidden='" + field.Hidden + "'>\n");
+                                xml.Append("    <linked title='" + System.Security.SecurityElement.Escape(field.Title) + "' internalName='" + field.InternalName + "' hidden='" + field.Hidden + "'>\n");
                                 foreach (SPField linkedField in linkedItem.Fields)
                                 {
-                                    xml.Append("      <field title='" + linkedField.Title + "' internalName='" + linkedField.InternalName + "' hidden='" + linkedField.Hidden + "'>" + Convert.ToString(linkedItem[linkedField.Id]).Replace("&", "&amp;") + "</field>\n");
+                                    xml.Append("      <field title='" + System.Security.SecurityElement.Escape(linkedField.Title) + "' internalName='" + linkedField.InternalName + "' hidden='" + linkedField.Hidden + "'>" + Convert.ToString(linkedItem[linkedField.Id]).Replace("&", "&amp;") + "</field>\n");
                                 }
                                 xml.Append("    </linked>\n");
                             }

@@ -125,7 +125,7 @@ namespace GalvoRix
 
                 foreach (SPField field in list.Fields)
                 {
-                    sb.Append("  <field title='" + field.Title + "' internalName='" + field.InternalName + "' hidden='" + field.Hidden + "'></field>\n");
+                    sb.Append("  <field title='" + System.Security.SecurityElement.Escape(field.Title) + "' internalName='" + field.InternalName + "' hidden='" + field.Hidden + "'></field>\n");
                 }
 
                 sb.Append("</fields></row></rowset>\n");
@@ -155,10 +155,11 @@ namespace GalvoRix
 
                     XmlNodeList fieldChildren = row.SelectNodes("field[not(@validateDuplicate) or @validateDuplicate != 'False']");
 
-                    // The CAML And takes exactly two children, so the conditions are paired. With
-                    // three fields the result is And(And(Eq0,Eq1),Eq2). Two fields give one And
-                    // and a single field gives a bare Eq.
-                    if (fieldChildren.Count >= 3)
+                    // The CAML And takes exactly two children, so the conditions are paired and the
+                    // pairs chained. With three fields the result is And(And(Eq0,Eq1),Eq2), with five
+                    // And(And(And(Eq0,Eq1),And(Eq2,Eq3)),Eq4). Two fields give one And and a single
+                    // field gives a bare Eq.
+                    for (int pair = 2; pair < fieldChildren.Count; pair += 2)
                         delQuery.Append("  <And>\n");
 
                     int fcCounter = 0;
@@ -177,6 +178,10 @@ namespace GalvoRix
                         delQuery.Append("    <Eq><FieldRef Name='" + list.Fields[queryTitle].InternalName + "' /><Value Type='" + list.Fields[queryTitle].Type + "'>" + System.Security.SecurityElement.Escape(field.InnerText) + "</Value></Eq>\n");
 
                         if (fcCounter % 2 == 1)
+                            delQuery.Append("  </And>\n");
+                        // A complete pair after the first closes the chain's And around it, unless
+                        // more fields follow that the outermost And takes.
+                        if (fcCounter % 2 == 1 && fcCounter >= 3 && fcCounter < fieldChildren.Count - 1)
                             delQuery.Append("  </And>\n");
 
                         fcCounter++;

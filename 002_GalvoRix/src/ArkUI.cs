@@ -169,11 +169,11 @@ function ToggleSection(ID) {
             if (ex.InnerException != null)
             {
                 MainPanel.Controls.Add(new LiteralControl("<br /><b>Inner Exception:</b><br />" + ex.InnerException.Message + "<br />" +
-                    ex.InnerException.StackTrace.Replace("\n", "<br />\n")));
+                    (ex.InnerException.StackTrace ?? "").Replace("\n", "<br />\n")));
                 if (ex.InnerException.InnerException != null)
                 {
                     MainPanel.Controls.Add(new LiteralControl("<br /><b>Inner Exception (2):</b><br />" + ex.InnerException.InnerException.Message + "<br />" +
-                        ex.InnerException.InnerException.StackTrace.Replace("\n", "<br />\n")));
+                        (ex.InnerException.InnerException.StackTrace ?? "").Replace("\n", "<br />\n")));
                 }
             }
         }

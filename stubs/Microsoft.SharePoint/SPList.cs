@@ -33,7 +33,7 @@ namespace Microsoft.SharePoint
         }
 
         /// <summary>
-        /// The items that the query's CAML Where selects (Eq, Neq, And, Or); an empty query selects every item.
+        /// The items that the query's CAML Where selects (Eq, Neq, And and Or of two conditions); an empty query selects every item.
         /// </summary>
         public SPListItemCollection GetItems(SPQuery query)
         {
@@ -73,6 +73,10 @@ namespace Microsoft.SharePoint
         private static bool Matches(XmlElement condition, SPListItem item)
         {
             IEnumerable<XmlElement> operands = condition.ChildNodes.OfType<XmlElement>();
+            if ((condition.Name == "And" || condition.Name == "Or") && operands.Count() != 2)
+            {
+                throw new ArgumentException("CAML " + condition.Name + " takes exactly two conditions.");
+            }
             switch (condition.Name)
             {
                 case "And":

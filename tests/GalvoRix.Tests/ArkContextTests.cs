@@ -38,6 +38,9 @@ namespace GalvoRix.Tests
         {
             site.Reset("ArkContext", "XslTransform", "<not-xsl");
             Assert.Matches("<b>An error occurred:</b><br />[^<]+<br />\\s*at ", site.Get("/ArkContext.aspx").Body);
+            // the stack of an error in a template names the template: it is encoded
+            site.Reset("ArkContext", "XslTransform", Xsl("<xsl:message terminate='yes'/>"));
+            Assert.Contains("&lt;xsl:template match=&quot;/&quot;&gt;", site.Get("/ArkContext.aspx").Body);
             site.Reset("ArkContext", "XslTransform", "<not-xsl", "HideDebug", "True");
             Assert.DoesNotContain("An error occurred", site.Get("/ArkContext.aspx").Body);
         }
@@ -66,8 +69,8 @@ namespace GalvoRix.Tests
         [Fact]
         public void BreadCrumbScriptFillsTheContentMap()
         {
-            site.Reset("AdjustBreadCrumb", "Command", "$<page=\"Tasks\">", "BreadCrumbXSL", Xsl("<a href='/'>Home</a> &gt; <xsl:value-of select='/root/page'/>"));
-            Assert.Contains("document.getElementById('ctl00_PlaceHolderMain_ContentMap').innerHTML = \"<a href=\\\"/\\\">Home</a> &gt; Tasks\";",
+            site.Reset("AdjustBreadCrumb", "Command", "$<page=\"Tasks\">", "BreadCrumbXSL", Xsl("<a href='/'>Home</a> &gt;\n\\ <xsl:value-of select='/root/page'/>"));
+            Assert.Contains("document.getElementById('ctl00_PlaceHolderMain_ContentMap').innerHTML = \"<a href=\\\"/\\\">Home</a> &gt;\\n\\\\ Tasks\";",
                 site.Get("/AdjustBreadCrumb.aspx").Body);
         }
 

@@ -28,12 +28,12 @@ namespace GalvoRix.Tests
         public void DisplayRendersTheQueriedRowsWithLinkedItems()
         {
             Display();
-            Assert.Contains("Alpha|Tip two|bob@example.org|&lt;b&gt;one&lt;/b&gt;;Gamma|||;", site.Get("/ArkListDisplay.aspx").Body);
+            Assert.Contains("Alpha|Tip two|bob@example.org|&lt;b&gt;one &amp; two&lt;/b&gt;;Gamma|||;", site.Get("/ArkListDisplay.aspx").Body);
 
             // at most Max Records rows; a field that is no CDATA field is XML
             Display("MaxRecordsXSL", Xsl("1"), "CDataFields", "");
             string body = site.Get("/ArkListDisplay.aspx").Body;
-            Assert.Contains("Alpha|Tip two|bob@example.org|<b>one</b>;", body);
+            Assert.Contains("Alpha|Tip two|bob@example.org|<b>one &amp; two</b>;", body);
             Assert.DoesNotContain("Gamma|", body);
         }
 
@@ -114,6 +114,11 @@ namespace GalvoRix.Tests
             Insert(Row("Alpha"), "KeepNew");
             Assert.Equal(new[] { "Beta", "Gamma", "Alpha" }, site.Tasks("Title"));
             Assert.Equal("1;#Alice Adams", site.Tasks("Author").Last());
+
+            // five fields checked: the query's And conditions are chained in twos
+            Insert("<row><fields><field internalName='Title'>Alpha</field><field internalName='Status'>New</field><field internalName='Notes'>&lt;b&gt;one &amp; two&lt;/b&gt;</field>" +
+                "<field internalName='Tip'>http://intranet/Lists/Tips/2_.000, Tip two</field><field internalName='AssignedTo'>2;#Bob Brown</field></fields></row>", "KeepNew");
+            Assert.Equal(new[] { "Beta", "Gamma", "Alpha" }, site.Tasks("Title"));
         }
 
         [Fact]
@@ -139,8 +144,8 @@ namespace GalvoRix.Tests
         [Fact]
         public void InsertReportsAnUnknownFieldOrUser()
         {
-            Assert.Contains("Unable to find field 'Nope'", Insert("<row><fields><field internalName='Nope'>x</field></fields></row>"));
-            Assert.Contains("Cannot assign Author 'nobody'", Insert(Row("Delta", "nobody")));
+            Assert.Contains("Unable to find field &#39;Nope&#39;", Insert("<row><fields><field internalName='Nope'>x</field></fields></row>"));
+            Assert.Contains("Cannot assign Author &#39;nobody&#39;", Insert(Row("Delta", "nobody")));
             Assert.Equal(3, site.Tasks("Title").Length);
         }
 
