@@ -24,11 +24,11 @@ namespace GalvoRix
         }
 
 
-        protected DraroVia MyWebPart
+        protected GalvoRixActiveTipWebPart MyWebPart
         {
             get
             {
-                return (DraroVia)ParentToolPane.SelectedWebPart;
+                return (GalvoRixActiveTipWebPart)ParentToolPane.SelectedWebPart;
             }
         }
 
@@ -42,9 +42,9 @@ namespace GalvoRix
                 ArkUI.Instance.AddJavaScript(this);
 
                 // add configuration radio button controls
-                ctlDataSource = ArkUI.Instance.AddRadioList(this, "ctlDataSource", MyWebPart.DataSource.ToString(), "Data Source", typeof(DraroVia.DataSourceEnum), new string[] { "SharePoint List", "RSS" });
+                ctlDataSource = ArkUI.Instance.AddRadioList(this, "ctlDataSource", MyWebPart.DataSource.ToString(), "Data Source", typeof(GalvoRixActiveTipWebPart.DataSourceEnum), new string[] { "SharePoint List", "RSS" });
                 foreach (ListItem r in this.ctlDataSource.Items) { r.Attributes.Add("onclick", "OnClickDataSource('" + r.Value + "')"); }
-                ctlShowNewTip = ArkUI.Instance.AddRadioList(this, "ctlShowNewTip", MyWebPart.ShowNewTip.ToString(), "Show New Tip", typeof(DraroVia.ShowNewTipEnum), new string[] { "Every Page Load", "Every Day" });
+                ctlShowNewTip = ArkUI.Instance.AddRadioList(this, "ctlShowNewTip", MyWebPart.ShowNewTip.ToString(), "Show New Tip", typeof(GalvoRixActiveTipWebPart.ShowNewTipEnum), new string[] { "Every Page Load", "Every Day" });
                 foreach (ListItem r in this.ctlShowNewTip.Items) { r.Attributes.Add("onclick", "OnClickShowNewTip('" + r.Value + "')"); }
 
                 // add image configuration controls
@@ -189,8 +189,8 @@ namespace GalvoRix
         {
             base.ApplyChanges();
             
-            MyWebPart.ShowNewTip = (DraroVia.ShowNewTipEnum)Enum.Parse(typeof(DraroVia.ShowNewTipEnum), ctlShowNewTip.SelectedValue);
-            MyWebPart.DataSource = (DraroVia.DataSourceEnum)Enum.Parse(typeof(DraroVia.DataSourceEnum), ctlDataSource.SelectedValue);
+            MyWebPart.ShowNewTip = (GalvoRixActiveTipWebPart.ShowNewTipEnum)Enum.Parse(typeof(GalvoRixActiveTipWebPart.ShowNewTipEnum), ctlShowNewTip.SelectedValue);
+            MyWebPart.DataSource = (GalvoRixActiveTipWebPart.DataSourceEnum)Enum.Parse(typeof(GalvoRixActiveTipWebPart.DataSourceEnum), ctlDataSource.SelectedValue);
             MyWebPart.SPListName = ctlSPListName.SelectedValue;
             MyWebPart.TipTitleField = ctlTipTitleField.SelectedValue;
             MyWebPart.TipTextField = ctlTipTextField.SelectedValue;

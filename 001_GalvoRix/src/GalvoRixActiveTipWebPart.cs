@@ -12,7 +12,7 @@ namespace GalvoRix
     [Category("GalvoRix.com")]
     [DisplayName("GalvoRix.com Active Tip Web Part")]
     [XmlRoot(Namespace = "GalvoRix")]
-    public class DraroVia : WebPart
+    public class GalvoRixActiveTipWebPart : WebPart
     {
         public enum DataSourceEnum
         {
@@ -24,7 +24,7 @@ namespace GalvoRix
             EveryLoad, EveryDay,
         }
 
-        #region Property stubs
+        #region Properties
         [Browsable(true)]
         [Category("GalvoRix.com Active Tip Web Part")]
         [FriendlyName("Data Source")]
