@@ -57,7 +57,7 @@ namespace GalvoRix
         {
             get
             {
-                return ((Panel)this.OuterPanel).Controls;
+                return this.OuterPanel.Controls;
             }
         }
 
@@ -336,10 +336,10 @@ function getPosition(e){
         {
             ToolPart[] toolParts = new ToolPart[3];
             WebPartToolPart standardToolParts = new WebPartToolPart();
-            CustomPropertyToolPart customerPropertyToolPart = new CustomPropertyToolPart();
+            CustomPropertyToolPart customPropertyToolPart = new CustomPropertyToolPart();
             toolParts[0] = standardToolParts;
             toolParts[1] = new ArkContextToolPart();
-            toolParts[2] = customerPropertyToolPart;
+            toolParts[2] = customPropertyToolPart;
             return toolParts;
         }
 

@@ -129,14 +129,14 @@ namespace GalvoRix
         public ArkListDisplayWebPart(): base() { }
 
         [Category("Ark List Display")]
-        [DefaultValue("<?xml version='1.0' encoding='iso-8859-1'?>\r\n<xsl:stylesheet version='1.0' xmlns:xsl='http://www.w3.org/1999/XSL/Transform'>\r\n  <xsl:output method='html' omit-xml-declaration='yes' indent='no'/>\r\n  <xsl:template match='/'></xsl:template>\r\n</xsl:stylesheet>\r\n")]
+        [DefaultValue(NullXSL)]
         [WebPartStorage(Storage.Shared)]
         [FriendlyName("List Name XSL"), Description("XSL to determine the name of the list")]
         [Browsable(true)]
         public string ListNameXSL { get; set; }
 
         [Category("Ark List Display")]
-        [DefaultValue("<?xml version='1.0' encoding='iso-8859-1'?>\r\n<xsl:stylesheet version='1.0' xmlns:xsl='http://www.w3.org/1999/XSL/Transform'>\r\n  <xsl:output method='html' omit-xml-declaration='yes' indent='no'/>\r\n  <xsl:template match='/'></xsl:template>\r\n</xsl:stylesheet>\r\n")]
+        [DefaultValue(NullXSL)]
         [WebPartStorage(Storage.Shared)]
         [FriendlyName("CAML Query XSL"), Description("XSL to determine the CAML to query the list")]
         [Browsable(true)]
@@ -144,7 +144,7 @@ namespace GalvoRix
 
 
         [Category("Ark List Display")]
-        [DefaultValue("<?xml version='1.0' encoding='iso-8859-1'?>\r\n<xsl:stylesheet version='1.0' xmlns:xsl='http://www.w3.org/1999/XSL/Transform'>\r\n  <xsl:output method='html' omit-xml-declaration='yes' indent='no'/>\r\n  <xsl:template match='/'></xsl:template>\r\n</xsl:stylesheet>\r\n")]
+        [DefaultValue(NullXSL)]
         [WebPartStorage(Storage.Shared)]
         [FriendlyName("Display XSL"), Description("XSL that should be applied to the rowset XML to genereate HTML")]
         [Browsable(true)]
@@ -152,7 +152,7 @@ namespace GalvoRix
 
 
         [Category("Ark List Display")]
-        [DefaultValue("<?xml version='1.0' encoding='iso-8859-1'?>\r\n<xsl:stylesheet version='1.0' xmlns:xsl='http://www.w3.org/1999/XSL/Transform'>\r\n  <xsl:output method='html' omit-xml-declaration='yes' indent='no'/>\r\n  <xsl:template match='/'></xsl:template>\r\n</xsl:stylesheet>\r\n")]
+        [DefaultValue(NullXSL)]
         [WebPartStorage(Storage.Shared)]
         [FriendlyName("View Attributes XSL"), Description("")]
         [Browsable(true)]
@@ -160,28 +160,28 @@ namespace GalvoRix
 
 
         [Category("Ark List Display")]
-        [DefaultValue("<?xml version='1.0' encoding='iso-8859-1'?>\r\n<xsl:stylesheet version='1.0' xmlns:xsl='http://www.w3.org/1999/XSL/Transform'>\r\n  <xsl:output method='html' omit-xml-declaration='yes' indent='no'/>\r\n  <xsl:template match='/'></xsl:template>\r\n</xsl:stylesheet>\r\n")]
+        [DefaultValue(NullXSL)]
         [WebPartStorage(Storage.Shared)]
         [FriendlyName("Max Records XSL"), Description("XSL to determine the maximum number of records")]
         [Browsable(true)]
         public string MaxRecordsXSL { get; set; }
 
         [Category("Ark List Display")]
-        [DefaultValue("<?xml version='1.0' encoding='iso-8859-1'?>\r\n<xsl:stylesheet version='1.0' xmlns:xsl='http://www.w3.org/1999/XSL/Transform'>\r\n  <xsl:output method='html' omit-xml-declaration='yes' indent='no'/>\r\n  <xsl:template match='/'></xsl:template>\r\n</xsl:stylesheet>\r\n")]
+        [DefaultValue(NullXSL)]
         [WebPartStorage(Storage.Shared)]
         [FriendlyName("URL Fields (semicolor-delimited)"), Description("List of fields that should be parsed as URLs")]
         [Browsable(true)]
         public string UrlFields { get; set; }
 
         [Category("Ark List Display")]
-        [DefaultValue("<?xml version='1.0' encoding='iso-8859-1'?>\r\n<xsl:stylesheet version='1.0' xmlns:xsl='http://www.w3.org/1999/XSL/Transform'>\r\n  <xsl:output method='html' omit-xml-declaration='yes' indent='no'/>\r\n  <xsl:template match='/'></xsl:template>\r\n</xsl:stylesheet>\r\n")]
+        [DefaultValue(NullXSL)]
         [WebPartStorage(Storage.Shared)]
         [FriendlyName("CData Fields (semicolor-delimited)"), Description("List of fields that should enclosed in CDATA")]
         [Browsable(true)]
         public string CDataFields { get; set; }
 
         [Category("Ark List Display")]
-        [DefaultValue("<?xml version='1.0' encoding='iso-8859-1'?>\r\n<xsl:stylesheet version='1.0' xmlns:xsl='http://www.w3.org/1999/XSL/Transform'>\r\n  <xsl:output method='html' omit-xml-declaration='yes' indent='no'/>\r\n  <xsl:template match='/'></xsl:template>\r\n</xsl:stylesheet>\r\n")]
+        [DefaultValue(NullXSL)]
         [WebPartStorage(Storage.Shared)]
         [FriendlyName("Username Fields (semicolor-delimited)"), Description("List of fields that should be parsed as usernames")]
         [Browsable(true)]
@@ -189,14 +189,14 @@ namespace GalvoRix
 
 
         [Category("Ark List Display")]
-        [DefaultValue("<?xml version='1.0' encoding='iso-8859-1'?>\r\n<xsl:stylesheet version='1.0' xmlns:xsl='http://www.w3.org/1999/XSL/Transform'>\r\n  <xsl:output method='html' omit-xml-declaration='yes' indent='no'/>\r\n  <xsl:template match='/'></xsl:template>\r\n</xsl:stylesheet>\r\n")]
+        [DefaultValue(NullXSL)]
         [WebPartStorage(Storage.Shared)]
         [FriendlyName("Export XSL"), Description("XSL that should be used for exporting the data")]
         [Browsable(true)]
         public string ExportXSL { get; set; }
 
         [Category("Ark List Display")]
-        [DefaultValue("<?xml version='1.0' encoding='iso-8859-1'?>\r\n<xsl:stylesheet version='1.0' xmlns:xsl='http://www.w3.org/1999/XSL/Transform'>\r\n  <xsl:output method='html' omit-xml-declaration='yes' indent='no'/>\r\n  <xsl:template match='/'></xsl:template>\r\n</xsl:stylesheet>\r\n")]
+        [DefaultValue(NullXSL)]
         [WebPartStorage(Storage.Shared)]
         [FriendlyName("Export ID"), Description("This ID should be used as follows to export the data: page.aspx?export=ID")]
         [Browsable(true)]

@@ -146,7 +146,7 @@ namespace GalvoRix
             foreach (XmlNode row in nodes)
             {
                 // True means insert. Only KeepOld can clear it.
-                bool dupe = true;
+                bool insert = true;
 
                 if (Duplicates == DuplicateBehavior.KeepOld || Duplicates == DuplicateBehavior.KeepNew)
                 {
@@ -203,10 +203,10 @@ namespace GalvoRix
                             readdItems[0].Delete();
 
                     if (Duplicates == DuplicateBehavior.KeepOld && readdItems.Count >= 1)
-                        dupe = false;
+                        insert = false;
                 }
 
-                if (dupe)
+                if (insert)
                 {
                     SPListItem item = list.Items.Add();
 
